@@ -509,15 +509,10 @@ namespace FlashGordon.ViewModels
         }
 
         /// <summary>
-        /// OTP mode needs no PCB name or revision; every other mode also needs both to be non-empty
-        /// ASCII.
+        /// Every mode needs the PCB name and revision to be non-empty ASCII.
         /// </summary>
         private bool OnCanFlashCommand()
         {
-            if(config.Mode == PrgMode.OTP)
-            {
-                return deviceConnected && !string.IsNullOrWhiteSpace(firmwareName) && !flashService.IsBusy;
-            }
             return deviceConnected && !string.IsNullOrWhiteSpace(firmwareName) && !flashService.IsBusy && IsValid(pcbName) && IsValid(pcbRev);
         }
 
