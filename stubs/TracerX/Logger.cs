@@ -32,14 +32,14 @@ namespace TracerX
         static readonly Dictionary<string, Logger> loggers = new Dictionary<string, Logger>();
         static readonly object sync = new object();
 
-        public string Name { get; private set; }
+        readonly string name;
 
         public static TextFile DefaultTextFile { get; } = new TextFile();
         public static BinaryFile DefaultBinaryFile { get; } = new BinaryFile();
 
         Logger(string name)
         {
-            Name = name;
+            this.name = name;
         }
 
         /// <summary>
@@ -95,14 +95,14 @@ namespace TracerX
             lock (sync)
             {
                 Xml.Refresh();
-                var line = $"{time:yyyy-MM-dd HH:mm:ss.fff} {level} {thread} {Name} {message}";
+                var line = $"{time:yyyy-MM-dd HH:mm:ss.fff} {level} {thread} {name} {message}";
                 if (level <= Xml.TextLevel)
                 {
                     DefaultTextFile.Write(line);
                 }
                 if (level <= Xml.BinaryLevel)
                 {
-                    DefaultBinaryFile.Write(time, level, thread, Name, message);
+                    DefaultBinaryFile.Write(time, level, thread, name, message);
                 }
                 if (level <= Xml.ConsoleLevel)
                 {
@@ -148,7 +148,7 @@ namespace TracerX
             internal static string BinaryDirectory { get; private set; }
             internal static string ConfigDirectory => configFile?.DirectoryName ?? Environment.CurrentDirectory;
 
-            public static bool ConfigureAndWatch(FileInfo file)
+            public static void ConfigureAndWatch(FileInfo file)
             {
                 lock (sync)
                 {
@@ -156,7 +156,6 @@ namespace TracerX
                     stamp = DateTime.MinValue;
                     length = -1;
                     Refresh();
-                    return file.Exists;
                 }
             }
 
