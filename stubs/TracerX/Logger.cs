@@ -98,11 +98,25 @@ namespace TracerX
                 var line = $"{time:yyyy-MM-dd HH:mm:ss.fff} {level} {thread} {name} {message}";
                 if (level <= Xml.TextLevel)
                 {
-                    DefaultTextFile.Write(line);
+                    try
+                    {
+                        DefaultTextFile.Write(line);
+                    }
+                    catch (IOException)
+                    {
+                        // A line that cannot be written is dropped: a logging call must not throw.
+                    }
                 }
                 if (level <= Xml.BinaryLevel)
                 {
-                    DefaultBinaryFile.Write(time, level, thread, name, message);
+                    try
+                    {
+                        DefaultBinaryFile.Write(time, level, thread, name, message);
+                    }
+                    catch (IOException)
+                    {
+                        // A line that cannot be written is dropped: a logging call must not throw.
+                    }
                 }
                 if (level <= Xml.ConsoleLevel)
                 {

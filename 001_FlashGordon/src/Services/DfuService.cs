@@ -149,6 +149,9 @@ namespace FlashGordon.Services
                         return;
                     }
 
+                    // Waits for the asynchronous output handlers to finish.
+                    process.WaitForExit();
+
                     if (process.ExitCode != 0) {
 
                         if (process.ExitCode == 74) {

@@ -81,7 +81,7 @@ namespace FlashGordon.ViewModels
 
         public bool ShowOtpUI => config.Mode == PrgMode.OTP;
         public bool ShowOnlineUI => config.Mode == PrgMode.Online;
-        public string FlashTitle => config.Mode == PrgMode.OTP ? "2. FLASHA" : "3. FLASHA";
+        public string FlashTitle => "3. FLASHA";
         public bool AllowSerialChange => config.AllowSerialChange;
 
         public string FirmwareName
