@@ -1,6 +1,9 @@
 using Solvotec.Logging;
 using System;
 using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace FlashGordon.Tests
@@ -39,6 +42,23 @@ namespace FlashGordon.Tests
             Assert.True(LogConfigManager.SetLogLevel(config, LogType.Text, LogLevel.Debug));
             LoggerFactory.GetLogger("Other").Debug("debug line two");
             Assert.Contains("debug line two", File.ReadAllText(logFile));
+        }
+
+        [Fact]
+        public void ThreadsAskingForANewNameAtOnceGetOneLogger()
+        {
+            for (var round = 0; round < 200; round++)
+            {
+                var name = $"Parallel{round}.{Guid.NewGuid()}";
+                var start = new Barrier(8);
+                var loggers = Enumerable.Range(0, 8).Select(x => Task.Factory.StartNew(() =>
+                {
+                    start.SignalAndWait();
+                    return LoggerFactory.GetLogger(name);
+                }, TaskCreationOptions.LongRunning)).ToArray();
+
+                Assert.Single(loggers.Select(x => x.Result).Distinct());
+            }
         }
 
         [Fact]

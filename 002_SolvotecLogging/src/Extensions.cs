@@ -29,7 +29,7 @@ namespace Solvotec.Logging
             String curProc = Process.GetCurrentProcess().ProcessName.Replace(".exe", "").Replace(".vshost", "");
             // Types whose namespace equals the process name are not prefixed twice, e.g. type
             // Foo.Bar in process "Foo" logs as "Foo.Bar".
-            if (t.Namespace.Equals(curProc, StringComparison.InvariantCulture))
+            if (String.Equals(t.Namespace, curProc, StringComparison.InvariantCulture))
             {
                 return LoggerFactory.GetLogger(t.FullName);
             }

@@ -8,19 +8,22 @@ namespace Solvotec.Logging
     public static class LoggerFactory
     {
         /// <summary>
-        /// Cache of one wrapper per logger name; the Dictionary has no locking, so concurrent first
-        /// calls for the same name can throw on Add.
+        /// Cache of one wrapper per logger name, locked so that concurrent first calls for a name
+        /// get the same wrapper.
         /// </summary>
         static readonly Dictionary<string, ILogger> loggers = new Dictionary<string, ILogger>();
         public static ILogger GetLogger(string name) {
-            ILogger log;
-            if (loggers.TryGetValue(name, out log))
+            lock (loggers)
             {
+                ILogger log;
+                if (loggers.TryGetValue(name, out log))
+                {
+                    return log;
+                }
+                log = new PritanorLogger(TracerX.Logger.GetLogger(name));
+                loggers.Add(name, log);
                 return log;
             }
-            log = new PritanorLogger(TracerX.Logger.GetLogger(name));
-            loggers.Add(name, log);
-            return log;
         }
 
         /// <summary>
