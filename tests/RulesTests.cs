@@ -17,11 +17,16 @@ namespace FlashGordon.Tests
         public void OTPRules()
         {
             Assert.Null(otp.CreateOTPFile("ABCDEFGHIJK", "A", -1));
+            Assert.Null(otp.CreateOTPFile("DHP10AB", "A", -1));
 
             var data = new OTPEntry("PCB", "R1", 42).Data;
             Assert.True(new OTPEntry(data.ToList(), 0).IsValid());
             data[3] ^= 0x01;
             Assert.False(new OTPEntry(data.ToList(), 0).IsValid());
+
+            var longName = new OTPEntry(new OTPEntry("DHP10AB", "R1", 42).Data.ToList(), 0);
+            Assert.Equal(42, longName.Serial);
+            Assert.True(longName.IsValid());
 
             var memory = new OTPMemory(Enumerable.Repeat((byte)0xFF, 528).ToArray());
             Assert.Throws<ArgumentOutOfRangeException>(() => memory.GetBlock(16));

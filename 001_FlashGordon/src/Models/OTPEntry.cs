@@ -38,9 +38,9 @@ namespace FlashGordon.Models
 
             this.data = new List<byte>();
 
-            // PadRight only pads, so a name longer than 6 characters shifts every later field.
-            this.data.AddRange(OTPUtils.ToASCIIBytes(this.PCBName.PadRight(6)));
-            this.data.AddRange(OTPUtils.ToASCIIBytes(this.PCBRev.PadRight(14)));
+            // Longer names and revisions are cut to their fields, so the record stays 32 bytes.
+            this.data.AddRange(OTPUtils.ToASCIIBytes(this.PCBName.PadRight(6).Substring(0, 6)));
+            this.data.AddRange(OTPUtils.ToASCIIBytes(this.PCBRev.PadRight(14).Substring(0, 14)));
             this.data.AddRange(BitConverter.GetBytes(this.Serial));
             this.Checksum = OTPUtils.GetJenkinsHash(this.data);
             this.data.AddRange(BitConverter.GetBytes(this.Checksum));

@@ -34,7 +34,7 @@ namespace FlashGordon.Repositories
                 var apiUrl = new Uri(_apiUrl);
                 // Uri.ToString keeps the trailing slash of the configured base URL, so ApiUrl
                 // should end with "/".
-                var url = $"{apiUrl}api/pcbname/{_version}/{firmwareName}";
+                var url = $"{apiUrl}api/pcbname/{_version}/{Uri.EscapeDataString(firmwareName)}";
 
                 using (var response = await _httpClient.GetAsync(url))
                 {
@@ -65,9 +65,9 @@ namespace FlashGordon.Repositories
             {
                 var apiUrl = new Uri(_apiUrl);
                 var version = GetBuildVersion();
-                // The log is sent in the URL path with an empty body, so its semicolons, spaces,
-                // colons and trailing newline become part of the path.
-                var url = $"{apiUrl}api/pcbname/{_version}/{flashOtpLog}";
+                // The log is sent escaped in the URL path with an empty body, trailing newline
+                // included.
+                var url = $"{apiUrl}api/pcbname/{_version}/{Uri.EscapeDataString(flashOtpLog)}";
 
                 HttpContent content = null;
                 using (var response = await _httpClient.PostAsync(url, content))
@@ -90,9 +90,7 @@ namespace FlashGordon.Repositories
         private string GetBuildVersion()
         {
             var v = Assembly.GetExecutingAssembly().GetName().Version;
-            // The order is Major.MajorRevision.Minor.Build, so this string is not the usual
-            // version format.
-            return $"{v.Major}.{v.MajorRevision}.{v.Minor}.{v.Build}";
+            return $"{v.Major}.{v.Minor}.{v.Build}.{v.Revision}";
         }
     }
 }

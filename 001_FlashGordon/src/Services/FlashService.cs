@@ -156,6 +156,13 @@ namespace FlashGordon.Services
                 }
             }
 
+            // Basic mode writes no OTP on a board without a valid block either.
+            if(config.Mode == PrgMode.Basic) {
+
+                await Exit(rdp, output);
+                return FlashResult.Ok;
+            }
+
             // 3. Verify there are OTP blocks available
             if (lastInUse == 15) {
 
@@ -194,8 +201,14 @@ namespace FlashGordon.Services
 
             var newOTPBlockFile = otpService.CreateOTPFile(pcbName, pcbRev, existingSerial);
             var otpAddr = otpService.GetOTPBlockAddress(newBlockIdx);
-            // The write result is not checked here; step 7 reads the memory back to verify it.
-            await prgService.WriteOTP(newOTPBlockFile, otpAddr, output);
+            // A block that was not written is not locked, which would burn it with wrong content.
+            if(await prgService.WriteOTP(newOTPBlockFile, otpAddr, output) != FlashResult.Ok) {
+
+                output("OTP: SKRIVNING MISSLYCKADES!");
+                logger.Error("Failed to write OTP block!");
+                await Exit(rdp, output);
+                return FlashResult.Error;
+            }
 
             // 6. Lock OTP block
             output("OTP: Låster blocket");
@@ -280,6 +293,8 @@ namespace FlashGordon.Services
         /// </summary>
         public async Task<OTPEntry> ReadOTP(Action<string> output) {
 
+            // Flash calls this in step 7 and is still busy afterwards.
+            var wasBusy = IsBusy;
             IsBusy = true;
 
             OTPEntry result = null;
@@ -299,7 +314,7 @@ namespace FlashGordon.Services
                 }
             }
 
-            IsBusy = false;
+            IsBusy = wasBusy;
 
             return result;
         }
@@ -315,7 +330,14 @@ namespace FlashGordon.Services
                 var fileName = Path.GetFileNameWithoutExtension(firmware);
                 var flashOtpLog = $"{entry.Serial};{entry.PCBName};{entry.PCBRev};{entry.Index};{fileName};{DateTime.Now:yyyy-MM-dd HH:mm:ss};{Environment.GetEnvironmentVariable("COMPUTERNAME")}{Environment.NewLine}";
 
-                var retVal = await _pcbNameRepository.PostAsync(flashOtpLog);
+                // An unreachable web API is logged like a refused post, so Exit still runs.
+                string retVal;
+                try {
+                    retVal = await _pcbNameRepository.PostAsync(flashOtpLog);
+                }
+                catch (Exception x) {
+                    retVal = x.Message;
+                }
 
                 if (Int64.TryParse(retVal, out long flashOtpId))
                 {
@@ -340,7 +362,16 @@ namespace FlashGordon.Services
                 var fileName = Path.GetFileNameWithoutExtension(firmware);
                 var flashOtpLog = $"{serial};{pcb};{rev};{index};{fileName};{DateTime.Now:yyyy-MM-dd HH:mm:ss};{Environment.GetEnvironmentVariable("COMPUTERNAME")}{Environment.NewLine}";
 
-                var retVal = await _pcbNameRepository.PostAsync(flashOtpLog);
+                // An unreachable web API is logged like a refused post, so Exit still runs.
+                string retVal;
+                try
+                {
+                    retVal = await _pcbNameRepository.PostAsync(flashOtpLog);
+                }
+                catch (Exception x)
+                {
+                    retVal = x.Message;
+                }
 
                 if (Int64.TryParse(retVal, out long flashOtpId))
                 {

@@ -8,11 +8,12 @@ namespace FlashGordon.Services
 
 
         /// <summary>
-        /// Returns null if the name or revision is longer than 10 characters.
+        /// Returns null if the name is longer than its 6-byte field or the revision is longer than
+        /// 10 characters.
         /// </summary>
         public string CreateOTPFile(string pcbName, string revName, long existingSerial = -1)
         {
-            if (pcbName.Length > 10 || revName.Length > 10)
+            if (pcbName.Length > 6 || revName.Length > 10)
             {
                 return null;
             }
